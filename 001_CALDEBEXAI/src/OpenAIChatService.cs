@@ -196,7 +196,7 @@ public sealed class OpenAIChatService : IAIChatService
 
                     if (!string.IsNullOrEmpty(text))
                     {
-                        yield return new ChatChunk(ChatChunkType.Message, text);
+                        yield return new ChatChunk(ChatChunkType.Text, text);
                     }
 
                     break;

@@ -15,11 +15,6 @@ public record WindowsServiceInfo(
 // ── Startup Items & Scheduled Tasks ────────────────────────────
 
 /// <summary>
-/// Type of startup item location.
-/// </summary>
-public enum StartupItemLocation { RegistryRun, RegistryRunOnce, StartupFolder }
-
-/// <summary>
 /// Represents a system startup entry.
 /// </summary>
 public record StartupItemInfo(

@@ -605,7 +605,7 @@ namespace CALDEBEX.App.Views
             var responseBuilder =
                 new StringBuilder();
 
-            // The indicator is kept in a field so that Status and ToolStarted chunks, Cancel and
+            // The indicator is kept in a field so that ToolCall and ToolResult chunks, Cancel and
             // Clear can all reach the same block.
             _thinkingIndicator =
                 AddThinkingIndicator(
@@ -624,14 +624,14 @@ namespace CALDEBEX.App.Views
                     {
                         switch (chunk.Type)
                         {
-                            // Deltas are only collected here and not shown; the full reply appears
+                            // Text chunks are only collected here and not shown; the full reply appears
                             // as a single message once the stream ends.
-                            case ChatChunkType.Delta:
+                            case ChatChunkType.Text:
                                 responseBuilder.Append(
                                     chunk.Content);
                                 break;
 
-                            case ChatChunkType.Status:
+                            case ChatChunkType.ToolCall:
 
                                 await Dispatcher.BeginInvoke(() =>
                                 {
@@ -644,7 +644,7 @@ namespace CALDEBEX.App.Views
 
                                 break;
 
-                            case ChatChunkType.ToolStarted:
+                            case ChatChunkType.ToolResult:
 
                                 await Dispatcher.BeginInvoke(() =>
                                 {
@@ -679,7 +679,7 @@ namespace CALDEBEX.App.Views
                     {
                         RemoveThinkingIndicator();
 
-                        // A stream that ends without any Delta text is shown as an error message
+                        // A stream that ends without any Text chunk is shown as an error message
                         // instead of an empty bubble.
                         if (responseBuilder.Length > 0)
                         {

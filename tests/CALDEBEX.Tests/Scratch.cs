@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace CALDEBEX.Tests;
 
 /// <summary>
-/// Points TMPDIR, HOME and the XDG folders at one scratch folder once, before any test runs, so no
+/// Points TMPDIR, HOME, the XDG folders and WINDIR at one scratch folder once, before any test runs, so no
 /// test touches the real temp or home. Tests make their own folders under <see cref="NewFolder"/>.
 /// </summary>
 public static class Scratch
@@ -17,7 +17,7 @@ public static class Scratch
         foreach (var (name, sub) in new[]
                  {
                      ("TMPDIR", "tmp"), ("HOME", "home"), ("XDG_DATA_HOME", "home/.local/share"),
-                     ("XDG_CONFIG_HOME", "home/.config"), ("XDG_CACHE_HOME", "home/.cache"),
+                     ("XDG_CONFIG_HOME", "home/.config"), ("XDG_CACHE_HOME", "home/.cache"), ("WINDIR", "windows"),
                  })
         {
             var path = Path.Combine(Root, sub);

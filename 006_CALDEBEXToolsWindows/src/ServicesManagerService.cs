@@ -6,7 +6,7 @@ namespace CALDEBEX.Tools.Windows;
 
 /// <summary>
 /// Lists, stops and starts Windows services through the Service Control Manager (ServiceController).
-/// Every stop and start checks the name against <see cref="ServiceSafety.CanStop"/> first.
+/// Every stop checks the name against <see cref="ServiceSafety.CanStop"/> first.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class ServicesManagerService : IServicesManager
@@ -31,18 +31,18 @@ public sealed class ServicesManagerService : IServicesManager
     }
 
     public Task<bool> StopAsync(string serviceName, CancellationToken cancellationToken = default) =>
-        ChangeAsync(serviceName, ServiceControllerStatus.Stopped, service => service.Stop(), cancellationToken);
+        ChangeAsync(serviceName, ServiceControllerStatus.Stopped, service => service.Stop(), checkSafety: true, cancellationToken);
 
     public Task<bool> StartAsync(string serviceName, CancellationToken cancellationToken = default) =>
-        ChangeAsync(serviceName, ServiceControllerStatus.Running, service => service.Start(), cancellationToken);
+        ChangeAsync(serviceName, ServiceControllerStatus.Running, service => service.Start(), checkSafety: false, cancellationToken);
 
     /// <summary>
     /// Sends the command and waits up to 30 s for the service to reach the target state. False for a
-    /// name on the safety list, an unknown service, a refused command (no admin) or a timeout.
+    /// name on the safety list (when stopping), an unknown service, a refused command (no admin) or a timeout.
     /// </summary>
-    private static Task<bool> ChangeAsync(string serviceName, ServiceControllerStatus target, Action<ServiceController> command, CancellationToken cancellationToken)
+    private static Task<bool> ChangeAsync(string serviceName, ServiceControllerStatus target, Action<ServiceController> command, bool checkSafety, CancellationToken cancellationToken)
     {
-        if (!ServiceSafety.CanStop(serviceName))
+        if (string.IsNullOrWhiteSpace(serviceName) || (checkSafety && !ServiceSafety.CanStop(serviceName)))
             return Task.FromResult(false);
 
         return Task.Run(() =>
@@ -51,7 +51,7 @@ public sealed class ServicesManagerService : IServicesManager
             {
                 using var service = new ServiceController(serviceName.Trim());
                 // ServiceController also accepts a display name; the key name it resolves to is checked too.
-                if (!ServiceSafety.CanStop(service.ServiceName))
+                if (checkSafety && !ServiceSafety.CanStop(service.ServiceName))
                     return false;
                 if (service.Status != target)
                 {

@@ -116,7 +116,12 @@ public sealed class OpenAIChatService : IAIChatService
 
         // The client is built on every call from the stored key, so a key changed in the settings
         // takes effect on the next message.
-        var client = new ChatClient(ModelName, new System.ClientModel.ApiKeyCredential(apiKey));
+        // CALDEBEX_OPENAI_ENDPOINT, when set, replaces OpenAI's own address (e.g. a local stand-in).
+        var endpoint = Environment.GetEnvironmentVariable("CALDEBEX_OPENAI_ENDPOINT");
+        var client = string.IsNullOrWhiteSpace(endpoint)
+            ? new ChatClient(ModelName, new System.ClientModel.ApiKeyCredential(apiKey))
+            : new ChatClient(ModelName, new System.ClientModel.ApiKeyCredential(apiKey),
+                new OpenAI.OpenAIClientOptions { Endpoint = new Uri(endpoint) });
         
         // Añadir el mensaje del usuario al historial persistente
         lock (_conversationLock)

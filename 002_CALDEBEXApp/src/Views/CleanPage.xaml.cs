@@ -282,7 +282,7 @@ namespace CALDEBEX.App.Views
                 }
 
                 // The optimizer is required and aborts the cleanup when missing. The AI cleaner is
-                // optional: without it, the browser and AI categories are skipped with no message.
+                // optional: without it, the AI category is skipped with no message.
                 var optimizer = App.ServiceProvider.GetService<ISystemOptimizer>();
                 var aiCleaner = App.ServiceProvider.GetService<IAICacheCleaner>();
 
@@ -326,7 +326,7 @@ namespace CALDEBEX.App.Views
                         long recoveredBytesCore = 0;
                         int removedItemsCore = 0;
 
-                        // 1. Limpieza de archivos temporales + recycle bin (via SystemOptimizer)
+                        // 1. Temp files and recycle bin (SystemOptimizer), each only when checked
                         if (cleanTempFiles || cleanRecycleBin)
                         {
                             await progress.ReportAsync(LocalizationService.CurrentLanguage switch
@@ -336,35 +336,44 @@ namespace CALDEBEX.App.Views
                                 _ => "Limpiando archivos temporales y papelera"
                             }, 20);
 
-                            // The status steps at 35 and 70 are shown while the tracked call runs.
-                            // After it, progress continues at 72, below the 80 used by the cache
-                            // stage.
-                            var cleanupResult = await progress.RunTrackedAsync(
-                                ct => optimizer.CleanupTempFilesAsync(ct),
-                                new OperationStatusStep(
-                                    LocalizationService.CurrentLanguage switch
-                                    {
-                                        "en" => "Scanning temporary file paths",
-                                        "zh" => "Saomiao linshi wenjian lujing",
-                                        _ => "Escaneando rutas de archivos temporales"
-                                    },
-                                    35),
-                                new OperationStatusStep(
-                                    LocalizationService.CurrentLanguage switch
-                                    {
-                                        "en" => "Deleting temporary files and trash",
-                                        "zh" => "Shanchu linshi wenjian he laji",
-                                        _ => "Eliminando archivos temporales y basura"
-                                    },
-                                    70));
+                            // The status steps at 35 and 70 are shown while the tracked calls run.
+                            if (cleanTempFiles)
+                            {
+                                var tempResult = await progress.RunTrackedAsync(
+                                    ct => optimizer.CleanTempFilesAsync(ct),
+                                    new OperationStatusStep(
+                                        LocalizationService.CurrentLanguage switch
+                                        {
+                                            "en" => "Scanning temporary file paths",
+                                            "zh" => "Saomiao linshi wenjian lujing",
+                                            _ => "Escaneando rutas de archivos temporales"
+                                        },
+                                        35));
 
-                            recoveredBytesCore += cleanupResult.SpaceReclaimedBytes;
-                            removedItemsCore += cleanupResult.FilesRemoved;
-                            await progress.ReportAsync(cleanupResult.Message, 72);
+                                recoveredBytesCore += tempResult.BytesFreed;
+                                removedItemsCore += tempResult.ItemsDeleted;
+                            }
+
+                            if (cleanRecycleBin)
+                            {
+                                var recycleResult = await progress.RunTrackedAsync(
+                                    ct => optimizer.CleanRecycleBinAsync(ct),
+                                    new OperationStatusStep(
+                                        LocalizationService.CurrentLanguage switch
+                                        {
+                                            "en" => "Emptying the recycle bin",
+                                            "zh" => "Qingkong huishouzhan",
+                                            _ => "Vaciando la papelera"
+                                        },
+                                        70));
+
+                                recoveredBytesCore += recycleResult.BytesFreed;
+                                removedItemsCore += recycleResult.ItemsDeleted;
+                            }
                         }
 
-                        // 2. Limpieza de caché de IA/Navegadores
-                        if ((cleanBrowserCache || cleanAiCache) && aiCleaner != null)
+                        // 2. Browser/system cache (SystemOptimizer) and AI cache (AI cleaner), each only when checked
+                        if (cleanBrowserCache || (cleanAiCache && aiCleaner != null))
                         {
                             await progress.ReportAsync(LocalizationService.CurrentLanguage switch
                             {
@@ -373,28 +382,10 @@ namespace CALDEBEX.App.Views
                                 _ => "Analizando cachés reales del navegador y de IA"
                             }, 80);
 
-                            CleanupResult cacheResult;
-                            // When the AI cache is selected, CleanAllAiCachesAsync is the only
-                            // call made, whether or not the browser box is checked. The
-                            // browser-only call is used just when AI is not selected.
-                            if (cleanAiCache)
+                            if (cleanBrowserCache)
                             {
-                                cacheResult = await progress.RunTrackedAsync(
-                                    ct => aiCleaner.CleanAllAiCachesAsync(ct),
-                                    new OperationStatusStep(
-                                        LocalizationService.CurrentLanguage switch
-                                        {
-                                            "en" => "Cleaning AI model caches",
-                                            "zh" => "Qingli AI moxing huancun",
-                                            _ => "Limpiando cachés de modelos de IA"
-                                        },
-                                        100));
-                            }
-                            else
-                            {
-                                // Solo browser (sin IA)
-                                cacheResult = await progress.RunTrackedAsync(
-                                    ct => aiCleaner.CleanOnlyBrowserCachesAsync(ct),
+                                var cacheResult = await progress.RunTrackedAsync(
+                                    ct => optimizer.CleanCacheAsync(ct),
                                     new OperationStatusStep(
                                         LocalizationService.CurrentLanguage switch
                                         {
@@ -402,12 +393,28 @@ namespace CALDEBEX.App.Views
                                             "zh" => "Qingli liulanqi huancun",
                                             _ => "Limpiando cachés de todos los navegadores"
                                         },
-                                        100));
+                                        90));
+
+                                recoveredBytesCore += cacheResult.BytesFreed;
+                                removedItemsCore += cacheResult.ItemsDeleted;
                             }
 
-                            recoveredBytesCore += cacheResult.SpaceReclaimedBytes;
-                            removedItemsCore += cacheResult.FilesRemoved;
-                            await progress.ReportAsync(cacheResult.Message, 96);
+                            if (cleanAiCache && aiCleaner != null)
+                            {
+                                var aiResult = await progress.RunTrackedAsync(
+                                    ct => aiCleaner.CleanAsync(ct),
+                                    new OperationStatusStep(
+                                        LocalizationService.CurrentLanguage switch
+                                        {
+                                            "en" => "Cleaning AI model caches",
+                                            "zh" => "Qingli AI moxing huancun",
+                                            _ => "Limpiando cachés de modelos de IA"
+                                        },
+                                        96));
+
+                                recoveredBytesCore += aiResult.BytesFreed;
+                                removedItemsCore += aiResult.ItemsDeleted;
+                            }
                         }
 
                         return (recoveredBytesCore, removedItemsCore);

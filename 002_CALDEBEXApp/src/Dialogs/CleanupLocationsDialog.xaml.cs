@@ -1,0 +1,55 @@
+using System.Windows;
+using CALDEBEX.App.Services;
+using CALDEBEX.Tools.Windows;
+
+namespace CALDEBEX.App.Dialogs;
+
+/// <summary>Lists the locations a cleanup category found, each with its file count and size.</summary>
+public partial class CleanupLocationsDialog : Window
+{
+    public CleanupLocationsDialog(string title, string subtitle, IReadOnlyList<CleanupLocationDetail> details)
+    {
+        InitializeComponent();
+
+        Title = title;
+        TitleText.Text = title;
+        SubtitleText.Text = subtitle;
+        CloseButton.Content = LocalizationService.T("dlg.locations.close");
+
+        CountText.Text = details.Count == 0
+            ? LocalizationService.T("dlg.locations.none")
+            : LocalizationService.Tf("dlg.locations.count", details.Count);
+
+        if (details.Count == 0)
+        {
+            EmptyText.Text = LocalizationService.T("dlg.locations.empty");
+            EmptyText.Visibility = Visibility.Visible;
+        }
+
+        var files = LocalizationService.T("dlg.locations.files");
+        LocationsList.ItemsSource = details
+            .Select(d => new { d.Path, Summary = $"{d.FileCount:N0} {files} · {FormatBytes(d.SizeBytes)}" })
+            .ToList();
+    }
+
+    /// <summary>Same units as CleanPage: 1536 gives "1.5 KB".</summary>
+    private static string FormatBytes(long bytes)
+    {
+        string[] sizes = { "B", "KB", "MB", "GB", "TB" };
+        int order = 0;
+        double size = bytes;
+
+        while (size >= 1024 && order < sizes.Length - 1)
+        {
+            order++;
+            size /= 1024;
+        }
+
+        return $"{size:F1} {sizes[order]}";
+    }
+
+    private void CloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}

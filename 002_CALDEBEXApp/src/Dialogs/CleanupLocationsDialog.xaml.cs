@@ -28,24 +28,8 @@ public partial class CleanupLocationsDialog : Window
 
         var files = LocalizationService.T("dlg.locations.files");
         LocationsList.ItemsSource = details
-            .Select(d => new { d.Path, Summary = $"{d.FileCount:N0} {files} · {FormatBytes(d.SizeBytes)}" })
+            .Select(d => new { d.Path, Summary = $"{d.FileCount:N0} {files} · {Views.CleanPage.FormatBytes(d.SizeBytes)}" })
             .ToList();
-    }
-
-    /// <summary>Same units as CleanPage: 1536 gives "1.5 KB".</summary>
-    private static string FormatBytes(long bytes)
-    {
-        string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-        int order = 0;
-        double size = bytes;
-
-        while (size >= 1024 && order < sizes.Length - 1)
-        {
-            order++;
-            size /= 1024;
-        }
-
-        return $"{size:F1} {sizes[order]}";
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -219,7 +219,7 @@ namespace CALDEBEX.App.Views
         /// current culture. For example, 1536 gives "1.5 KB", 5 GB gives "5.0 GB", and anything at
         /// or above 1024 TB stays in TB. Negative values are never divided and print in B.
         /// </summary>
-        private string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             int order = 0;

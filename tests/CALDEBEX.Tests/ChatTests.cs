@@ -1,12 +1,8 @@
 using System.Security.Cryptography;
 using CALDEBEX.AI;
 using CALDEBEX.Core.Contracts;
-using CALDEBEX.Core.Services;
-using CALDEBEX.Optimizer;
-using CALDEBEX.Optimizer.Executors;
 using CALDEBEX.Security;
 using CALDEBEX.Stubs;
-using CALDEBEX.Tools.Windows;
 
 namespace CALDEBEX.Tests;
 
@@ -66,27 +62,12 @@ public sealed class ChatTests : IDisposable
         Assert.Equal("Error", Assert.Single(await log.GetEntriesAsync()).Status);
     }
 
-    // The service joined as App.xaml.cs joins it, with the key in a test store and files under a scratch folder.
+    // The service joined as App.xaml.cs joins it (the dispatcher chain as DispatcherTests builds it), with the key in a
+    // test store and files under a scratch folder.
     private (OpenAIChatService Service, JsonAIUsageLogStore Log) CreateService(string? apiKey)
     {
         var folder = Scratch.NewFolder("chat-service");
-        // Building the Windows-only services runs nothing of Windows; only hash_file is called.
-#pragma warning disable CA1416
-        var processes = new ProcessMonitorService();
-        var power = new PowerProfileService();
-        var network = new NetworkToolsService();
-        var defender = new DefenderService();
-        var optimizer = new SystemOptimizerService();
-        var scanner = new ThreatScannerService(defender);
-        var aiCache = new AICacheCleanerService();
-        var dispatcher = new ToolDispatcher(
-            new ToolsPolicyEngine(Path.Combine(folder, "actions.log.json")),
-            new CleaningCommandExecutor(optimizer, scanner, aiCache, new OptimizationOrchestrator(optimizer, scanner, aiCache)),
-            new SystemActionsExecutor(new SystemHealthService(), processes, new StartupItemsService(), new ServicesManagerService(),
-                new RestorePointService(), network, new GamerModeService(processes, power), power),
-            new FileActionsExecutor(new FileInsightsService()),
-            new SecurityActionsExecutor(new PortScannerService(), new FirewallService(), network, defender, scanner));
-#pragma warning restore CA1416
+        var dispatcher = DispatcherTests.Build().Dispatcher;
         var log = new JsonAIUsageLogStore(new JsonConfigRepository(folder));
         return (new OpenAIChatService(new TestSecretStore(apiKey), dispatcher, log), log);
     }

@@ -36,7 +36,7 @@ public class DispatcherTests
     }
 
     /// <summary>The dispatcher wired as App.xaml.cs wires it, with the audit log in its own scratch folder.</summary>
-    private static (ToolDispatcher Dispatcher, ToolsPolicyEngine Policy, string Log) Build(
+    internal static (ToolDispatcher Dispatcher, ToolsPolicyEngine Policy, string Log) Build(
         IOperationConfirmationService? confirmation = null, IRestorePointService? restorePoint = null)
     {
         var log = Path.Combine(Scratch.NewFolder("audit"), "actions.log.json");

@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using CALDEBEX.Core.Contracts;
+using CALDEBEX.Tools.Windows;
 
 namespace CALDEBEX.Optimizer.Executors;
 
@@ -102,18 +102,10 @@ public sealed class SecurityActionsExecutor
     /// </summary>
     public async Task<CommandResult> ResetNetworkAsync(IReadOnlyDictionary<string, object?>? p, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo("netsh", "winsock reset")
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-        };
-        using var process = Process.Start(psi)!;
-        var output = await process.StandardOutput.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct);
-        return process.ExitCode == 0
+        var (exitCode, output) = await ProcessRunner.RunAsync("netsh", "winsock reset", ct);
+        return exitCode == 0
             ? new CommandResult(true, "Winsock restablecido. Reinicia el equipo para completar el cambio.")
-            : new CommandResult(false, $"netsh winsock reset falló (código {process.ExitCode}): {output.Trim()}");
+            : new CommandResult(false, $"netsh winsock reset falló (código {exitCode}): {output.Trim()}");
     }
 
     public async Task<CommandResult> CheckHostsFileAsync(IReadOnlyDictionary<string, object?>? p, CancellationToken ct)

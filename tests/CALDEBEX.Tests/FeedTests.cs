@@ -45,6 +45,28 @@ public class FeedTests
     }
 
     [Fact]
+    public async Task Feed_FailedLoad_IsNotFetchedAgainByAHandlerThatReadsTheSnapshot()
+    {
+        var server = StandInServer.Start();
+        server.Dispose();
+        var feed = new NotificationFeedService(new JsonConfigRepository(Scratch.NewFolder("feed")), [server.BaseUrl + "novedades/listado.php"]);
+        var updates = 0;
+        Task? reread = null;
+        // As MainWindow does: every FeedUpdated reads the snapshot again, without forcing a refresh.
+        feed.FeedUpdated += (_, _) =>
+        {
+            if (++updates == 1)
+            {
+                reread = feed.GetSnapshotAsync();
+            }
+        };
+
+        Assert.False(string.IsNullOrWhiteSpace((await feed.GetSnapshotAsync()).ErrorMessage));
+        await reread!;
+        Assert.Equal(1, updates);
+    }
+
+    [Fact]
     public async Task Advertising_ReturnsBannerAndLink_NullWhenInactiveOrMissing()
     {
         using var server = StandInServer.Start();

@@ -45,13 +45,15 @@ public sealed class OperationProgressContext
 
         while (!operationTask.IsCompleted)
         {
-            // If the token is cancelled the delay throws here, ending the wait even if the work
-            // ignores the token.
             var completedTask = await Task.WhenAny(operationTask, Task.Delay(TimeSpan.FromMilliseconds(850), CancellationToken));
             if (completedTask == operationTask)
             {
                 break;
             }
+
+            // A cancelled token completes the delay at once; throwing here ends the wait even if
+            // the work ignores the token.
+            CancellationToken.ThrowIfCancellationRequested();
 
             if (stepIndex < progressSteps.Length - 1)
             {

@@ -50,6 +50,8 @@ namespace CALDEBEX.App.Views
 
         private void OnLanguageChanged(object sender, EventArgs e)
         {
+            // Category names are localized, so the old selection matches none after a switch.
+            _activeCategory = "__ALL__";
             BuildPromptGallery();
             RefreshWelcomeItems();
         }

@@ -52,7 +52,7 @@ public sealed class ToolsPolicyEngine : IToolsPolicyEngine
         Policy("run_defender_full_scan", ToolRiskLevel.Low),
         Policy("update_defender_signatures", ToolRiskLevel.Medium, admin: true),
         Policy("get_defender_status", ToolRiskLevel.Info),
-        Policy("quarantine_file", ToolRiskLevel.High, validator: ValidateRequiredPath),
+        Policy("quarantine_file", ToolRiskLevel.High, validator: ValidateSafePath),
         Policy("scan_path_threats", ToolRiskLevel.Low, validator: ValidateOptionalPath),
 
         // Files
@@ -60,7 +60,7 @@ public sealed class ToolsPolicyEngine : IToolsPolicyEngine
         Policy("find_duplicate_files", ToolRiskLevel.Low, validator: ValidateRequiredPath),
         Policy("organize_folder_by_extension", ToolRiskLevel.Medium, validator: ValidateOrganize),
         Policy("analyze_folder_size", ToolRiskLevel.Low, validator: ValidateRequiredPath),
-        Policy("safe_delete_file", ToolRiskLevel.Medium, validator: ValidateRequiredPath),
+        Policy("safe_delete_file", ToolRiskLevel.Medium, validator: ValidateSafePath),
         Policy("hash_file", ToolRiskLevel.Low, validator: ValidateRequiredPath),
 
         // Startup items, services, tasks, restore point, updates, event logs
@@ -139,7 +139,9 @@ public sealed class ToolsPolicyEngine : IToolsPolicyEngine
             success,
         });
 
-        await _logLock.WaitAsync(cancellationToken);
+        // The token is not passed on: the record is written whatever it says, since the tool may
+        // already have run.
+        await _logLock.WaitAsync();
         try
         {
             _lastHash ??= ReadLastHash();
@@ -154,7 +156,7 @@ public sealed class ToolsPolicyEngine : IToolsPolicyEngine
                 Directory.CreateDirectory(folder);
             }
 
-            await File.AppendAllTextAsync(_auditLogPath, line, cancellationToken);
+            await File.AppendAllTextAsync(_auditLogPath, line);
             _lastHash = hash;
         }
         finally
@@ -219,22 +221,22 @@ public sealed class ToolsPolicyEngine : IToolsPolicyEngine
 
     private static string? ValidateProtocol(IReadOnlyDictionary<string, object> p) => OneOf(p, "protocol", Protocols, required: false);
 
-    private static string? ValidateRequiredPath(IReadOnlyDictionary<string, object> p)
+    /// <summary>Read-only tools need only a path.</summary>
+    private static string? ValidateRequiredPath(IReadOnlyDictionary<string, object> p) => RequiredText(p, "path");
+
+    /// <summary>Tools that change or move files also refuse protected system locations.</summary>
+    private static string? ValidateSafePath(IReadOnlyDictionary<string, object> p)
     {
         var path = Text(p, "path");
-        if (string.IsNullOrWhiteSpace(path))
-        {
-            return "Parámetro 'path' requerido.";
-        }
-
-        return PathSafetyGuard.IsProtected(path) ? $"La ruta '{path}' está en una ubicación protegida del sistema." : null;
+        return ValidateRequiredPath(p)
+            ?? (PathSafetyGuard.IsProtected(path) ? $"La ruta '{path}' está en una ubicación protegida del sistema." : null);
     }
 
     private static string? ValidateOptionalPath(IReadOnlyDictionary<string, object> p) => Has(p, "path") ? ValidateRequiredPath(p) : null;
 
     private static string? ValidatePathAndTop(IReadOnlyDictionary<string, object> p) => ValidateRequiredPath(p) ?? ValidateTop(p);
 
-    private static string? ValidateOrganize(IReadOnlyDictionary<string, object> p) => ValidateRequiredPath(p) ?? OptionalBoolean(p, "dry_run");
+    private static string? ValidateOrganize(IReadOnlyDictionary<string, object> p) => ValidateSafePath(p) ?? OptionalBoolean(p, "dry_run");
 
     private static string? ValidateStartupItem(IReadOnlyDictionary<string, object> p) =>
         RequiredText(p, "name") ?? OneOf(p, "location", StartupLocations, required: false);

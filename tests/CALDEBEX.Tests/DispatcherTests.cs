@@ -105,6 +105,23 @@ public class DispatcherTests
     }
 
     [Fact]
+    public async Task ReadOnlyFileTool_AnswersUnderWindir_ButSafeDeleteThereIsRefused()
+    {
+        var folder = Path.Combine(PathSafetyGuard.WindowsDirectory, "Logs-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, "setup.log");
+        File.WriteAllText(file, "log");
+        var dispatcher = Build().Dispatcher;
+
+        var hash = await dispatcher.DispatchAsync("hash_file", new Dictionary<string, object?> { ["path"] = file });
+        Assert.Equal(Convert.ToHexString(SHA256.HashData("log"u8)), hash.Data);
+
+        var deleted = await dispatcher.DispatchAsync("safe_delete_file", new Dictionary<string, object?> { ["path"] = file });
+        Assert.False(deleted.Success);
+        Assert.Contains("protegida", deleted.Message);
+    }
+
+    [Fact]
     public async Task ScanPathThreats_FlagsKeygenExecutableWithItsHash()
     {
         var folder = Scratch.NewFolder("threats");

@@ -41,7 +41,7 @@ public class PolicyEngineTests
         {
             ("kill_process", new() { ["pid"] = 4L }),
             ("kill_process", None),
-            ("list_largest_files", new() { ["path"] = Path.Combine(PathSafetyGuard.WindowsDirectory, "System32") }),
+            ("organize_folder_by_extension", new() { ["path"] = Path.Combine(PathSafetyGuard.WindowsDirectory, "System32") }),
             ("stop_service", new() { ["name"] = "WinDefend" }),
             ("set_power_plan", new() { ["plan"] = "turbo" }),
         };
@@ -70,6 +70,15 @@ public class PolicyEngineTests
 
         lines[0] = lines[0].Replace("\"pid\":4", "\"pid\":5");
         Assert.False(ChainHolds(lines));
+    }
+
+    [Fact]
+    public async Task LogAction_WritesTheRecordEvenWhenTheTokenIsCancelled()
+    {
+        var log = Path.Combine(Scratch.NewFolder("audit"), "actions.log.json");
+        await new ToolsPolicyEngine(log).LogActionAsync("flush_dns", None, true, new CancellationToken(canceled: true));
+
+        Assert.Single(File.ReadAllLines(log));
     }
 
     /// <summary>Recomputes each record's hash from the previous hash and its entry text.</summary>

@@ -151,10 +151,17 @@ public sealed class OpenAIChatService : IAIChatService
             ClientResult<ChatCompletion>? response = null;
             string? requestError = null;
             var wasCanceled = false;
+            // The request reads a copy taken under the lock, so another message or a reset can
+            // change the history meanwhile.
+            List<ChatMessage> history;
+            lock (_conversationLock)
+            {
+                history = _conversation.ToList();
+            }
 
             try
             {
-                response = await client.CompleteChatAsync(_conversation, chatOptions, cancellationToken);
+                response = await client.CompleteChatAsync(history, chatOptions, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -192,7 +199,10 @@ public sealed class OpenAIChatService : IAIChatService
             {
                 case ChatFinishReason.Stop:
                     // Añadir respuesta del asistente al historial
-                    _conversation.Add(new AssistantChatMessage(completion));
+                    lock (_conversationLock)
+                    {
+                        _conversation.Add(new AssistantChatMessage(completion));
+                    }
                     
                     var text = ExtractAssistantText(completion);
                     usageEntry.AssistantResponse = MergeAssistantResponse(usageEntry.AssistantResponse, text);
@@ -208,9 +218,11 @@ public sealed class OpenAIChatService : IAIChatService
 
                 // The assistant message holding the tool calls must be in the history before the
                 // matching tool replies, or the next request has replies with no call to answer.
+                // Both enter the history together once every call has its reply, so a cancel, or a
+                // consumer that stops reading, leaves no call unanswered there.
                 case ChatFinishReason.ToolCalls:
                     // Añadir tool calls al historial
-                    _conversation.Add(new AssistantChatMessage(completion));
+                    var toolRound = new List<ChatMessage> { new AssistantChatMessage(completion) };
 
                     // Informar de que vamos a ejecutar herramientas
                     yield return new ChatChunk(
@@ -264,9 +276,14 @@ public sealed class OpenAIChatService : IAIChatService
                         await SaveUsageEntrySafeAsync(usageEntry);
 
                         // Añadir resultado de la herramienta al historial
-                        _conversation.Add(new ToolChatMessage(toolCall.Id, BuildToolReply(result)));
+                        toolRound.Add(new ToolChatMessage(toolCall.Id, BuildToolReply(result)));
 
                         yield return new ChatChunk(ChatChunkType.ToolResult, result.Message);
+                    }
+
+                    lock (_conversationLock)
+                    {
+                        _conversation.AddRange(toolRound);
                     }
 
                     // Continuar el loop: el modelo verá los resultados de las herramientas
@@ -378,6 +395,12 @@ public sealed class OpenAIChatService : IAIChatService
         // Removal starts at index 1, so the system prompt added on the first message is never
         // trimmed.
         _conversation.RemoveRange(1, messagesToRemove);
+        // Tool replies whose tool-call message was just removed go too: a reply with no call
+        // before it makes every later request fail.
+        while (_conversation.Count > 1 && _conversation[1] is ToolChatMessage)
+        {
+            _conversation.RemoveAt(1);
+        }
     }
     
     private static string BuildSystemPrompt()

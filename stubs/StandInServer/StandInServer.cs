@@ -137,11 +137,37 @@ public sealed class StandInServer : IDisposable
     /// <summary>
     /// After tool results: text built from them. When the last user message names one of the request's
     /// tools: a call to it with the message's key=value pairs as arguments. Otherwise text built from the
-    /// message. Usage counts about one token per four characters.
+    /// message. Usage counts about one token per four characters. As the real API does, it refuses (400) a
+    /// history where a tool message answers no preceding call or a tool call is left without its reply.
     /// </summary>
     private static JsonObject ChatCompletion(JsonObject body)
     {
         var messages = body["messages"]?.AsArray() ?? new JsonArray();
+        var unanswered = new HashSet<string>();
+        foreach (var m in messages)
+        {
+            if ((string?)m?["role"] == "tool")
+            {
+                if (!unanswered.Remove((string?)m!["tool_call_id"] ?? ""))
+                {
+                    throw new InvalidOperationException("A message with role 'tool' must answer a preceding message with 'tool_calls'.");
+                }
+            }
+            else if (unanswered.Count > 0)
+            {
+                break;
+            }
+            else
+            {
+                unanswered.UnionWith(m?["tool_calls"]?.AsArray().Select(c => (string)c!["id"]!) ?? []);
+            }
+        }
+
+        if (unanswered.Count > 0)
+        {
+            throw new InvalidOperationException($"These tool_call_ids have no reply: {string.Join(", ", unanswered)}.");
+        }
+
         var tools = body["tools"]?.AsArray().Select(t => t!["function"]!).ToList() ?? new List<JsonNode>();
         var last = messages.LastOrDefault();
         var message = new JsonObject { ["role"] = "assistant", ["content"] = null, ["refusal"] = null };

@@ -47,6 +47,35 @@ public sealed class ChatTests : IDisposable
     }
 
     [Fact]
+    public async Task HistoryStaysValid_WhenAToolRoundIsLeftOrTrimmedAway()
+    {
+        var file = Path.Combine(_folder, "round.txt");
+        await File.WriteAllTextAsync(file, "CALDEBEX");
+
+        // The reader stops after the tool-call chunk: the next message still gets its reply.
+        var (left, _) = CreateService("sk-test");
+        await foreach (var chunk in left.SendMessageAsync($"hash_file path={file}"))
+        {
+            break;
+        }
+
+        Assert.Equal(ChatChunkType.Text, Assert.Single(await CollectAsync(left.SendMessageAsync("hola"))).Type);
+
+        // A finished tool round (4 messages), a cancelled request (1) and 18 plain rounds (36): the next message
+        // trims the round's user and tool-call messages, and its tool reply must go with them.
+        var (trimmed, _) = CreateService("sk-test");
+        await CollectAsync(trimmed.SendMessageAsync($"hash_file path={file}"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => CollectAsync(trimmed.SendMessageAsync("hola", new CancellationToken(true))));
+        for (var i = 0; i < 18; i++)
+        {
+            await CollectAsync(trimmed.SendMessageAsync("hola"));
+        }
+
+        Assert.Equal(ChatChunkType.Text, Assert.Single(await CollectAsync(trimmed.SendMessageAsync("hola"))).Type);
+    }
+
+    [Fact]
     public async Task MissingKeyOrUnreachableEndpoint_GiveAnErrorChunkAndAnErrorEntry()
     {
         var (noKey, noKeyLog) = CreateService(null);

@@ -95,14 +95,15 @@ public partial class MainWindow : Window
         };
         BeginAnimation(OpacityProperty, fadeIn);
 
-        SetActiveNavigationButton(BtnHome);
         HighlightActiveLanguage();
 
         // Loaded can fire more than once, for example when the window is re-shown; the flag keeps
-        // the Home navigation from running again and resetting the current page.
+        // the Home navigation and its sidebar highlight from running again and resetting the
+        // current page.
         if (!_homePageLoaded)
         {
             _homePageLoaded = true;
+            SetActiveNavigationButton(BtnHome);
             NavigateToPage("Home");
             StartupDiagnostics.Log("Initial home page navigation completed");
         }

@@ -534,9 +534,10 @@ namespace CALDEBEX.App.Views
             object sender,
             KeyEventArgs e)
         {
-            // Enter sends; Shift+Enter does not. Only the left Shift key is checked.
+            // Enter sends; Shift+Enter, with either Shift key, does not.
             if (e.Key == Key.Enter &&
-                !Keyboard.IsKeyDown(Key.LeftShift))
+                !Keyboard.IsKeyDown(Key.LeftShift) &&
+                !Keyboard.IsKeyDown(Key.RightShift))
             {
                 e.Handled = true;
 

@@ -34,6 +34,14 @@ namespace CALDEBEX.App.Views
         {
             await RefreshCleanupAnalysisAsync();
 
+            // A page left during the first analysis starts no timer, and a page loaded again
+            // stops its previous one; Loaded starts it again.
+            if (!IsLoaded)
+            {
+                return;
+            }
+
+            _updateTimer?.Stop();
             _updateTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(15)

@@ -281,7 +281,11 @@ public partial class HomePage : Page
         catch
         {
             // On any failure the list is emptied, which ReadGpuUsage and the GPU detail text both
-            // treat as "no GPU counter available".
+            // treat as "no GPU counter available". The counters already made are disposed first.
+            foreach (var counter in _gpuCounters)
+            {
+                counter.Dispose();
+            }
             _gpuCounters.Clear();
         }
     }

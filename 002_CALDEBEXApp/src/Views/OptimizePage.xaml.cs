@@ -120,7 +120,7 @@ namespace CALDEBEX.App.Views
                 }
                 else
                 {
-                    MessageBox.Show(LocalizationService.T("opt.cat.gaming.title"), LocalizationService.T("opt.cat.gaming.title"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(LocalizationService.T("msg.gamer.off"), LocalizationService.T("opt.cat.gaming.title"), MessageBoxButton.OK, MessageBoxImage.Information);
                     ChkGameMode.IsChecked = false;
                 }
             }

@@ -25,7 +25,8 @@ public sealed class CredentialManagerSecretStore : ISecretStore
             UserName = "CALDEBEX",
             CredentialBlob = Marshal.StringToCoTaskMemUni(value),
             CredentialBlobSize = (uint)(value.Length * 2),
-            Persist = 1
+            // Local-machine persistence, so the entry outlives the logon session.
+            Persist = 2
         };
 
         try

@@ -112,24 +112,23 @@ public sealed class FileDpapiSecretStore : ISecretStore
         {
             SecretFileDocument? document = await LoadDocumentAsync(cancellationToken);
 
-            if (document is null || !document.Secrets.Remove(key))
+            // A key absent from the file, or no file at all, leaves the file as it is.
+            if (document is not null && document.Secrets.Remove(key))
             {
-                return;
-            }
+                document.UpdatedAtUtc = DateTime.UtcNow;
 
-            document.UpdatedAtUtc = DateTime.UtcNow;
-
-            // Removing the last secret deletes the file instead of leaving an empty document.
-            if (document.Secrets.Count == 0)
-            {
-                if (File.Exists(_secretFilePath))
+                // Removing the last secret deletes the file instead of leaving an empty document.
+                if (document.Secrets.Count == 0)
                 {
-                    File.Delete(_secretFilePath);
+                    if (File.Exists(_secretFilePath))
+                    {
+                        File.Delete(_secretFilePath);
+                    }
                 }
-            }
-            else
-            {
-                await SaveDocumentAsync(document, cancellationToken);
+                else
+                {
+                    await SaveDocumentAsync(document, cancellationToken);
+                }
             }
         }
         finally

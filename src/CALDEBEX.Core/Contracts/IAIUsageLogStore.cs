@@ -3,8 +3,8 @@ using CALDEBEX.Core.Models;
 namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
-/// Append-only log of (model, prompt-summary, tokens, cost) per AI call., used by Sprint 2
-/// AI-backend abstraction to track spend without leaking prompt content.
+/// Append-only log of (model, prompt-summary, tokens, cost) per AI call, used by the AI backend to
+/// track spend without leaking prompt content.
 /// </summary>
 public interface IAIUsageLogStore
 {

@@ -12,7 +12,7 @@ public interface INetworkToolsService
     /// <summary>Reads <c>%windir%\System32\drivers\etc\hosts</c>, flagging entries redirecting browser traffic to non-local hosts (a common adware/phishing indicator).</summary>
     Task<HostsFileReport> InspectHostsFileAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Recent Windows Update installations via the Windows Update Agent API — <see cref="WindowsUpdatesReport.UpdateServiceAvailable"/> is false where WUA isn't exposed (rare, but surfaced honestly rather than faked).</summary>
+    /// <summary>Recent Windows Update installations via the Windows Update Agent API — <see cref="WindowsUpdatesReport.Checked"/> is false where WUA isn't exposed (rare, but surfaced honestly rather than faked).</summary>
     Task<WindowsUpdatesReport> CheckWindowsUpdatesAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Clears event logs — one-way, cannot be reversed, so the caller (CommandPreview/UI) must warn about it up front.</summary>

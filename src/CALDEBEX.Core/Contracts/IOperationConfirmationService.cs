@@ -2,7 +2,7 @@ namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
 /// Asks the user (modal dialog) to confirm a destructive operation before it runs — second
-/// layer of the R-3 rule: the IA may propose, the human decides. Shows what would execute, its
+/// layer of the rule that the IA may propose and the human decides. Shows what would execute, its
 /// risk level, whether it needs admin rights, and the parameters involved.
 /// </summary>
 public interface IOperationConfirmationService

@@ -2,9 +2,9 @@ namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
 /// Enumerates Run/RunOnce registry values and Startup-folder shortcuts, and disables
-/// (removes from startup) individual ones. Explicitly does not compute a per-item "risk score" —
-/// deferred to v1.1 (decided 2026-03-07), the methodology not being defensible yet. Disabling is
-/// reversible and aims for a clear before/after state, per the design's quick-win lifecycle.
+/// (removes from startup) individual ones. Explicitly does not compute a per-item "risk score",
+/// the methodology not being defensible yet. Disabling is reversible and aims for a clear
+/// before/after state.
 /// </summary>
 public interface IStartupItemsService
 {

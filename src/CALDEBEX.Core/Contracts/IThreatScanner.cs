@@ -2,7 +2,7 @@ namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
 /// Read-only malware detection — classifies suspicious files and artifacts but never deletes
-/// anything itself (R-3: the IA/tool layer may propose a destructive action, but a human
+/// anything itself (the IA/tool layer may propose a destructive action, but a human
 /// confirms it; this layer only reports).
 /// </summary>
 public interface IThreatScanner

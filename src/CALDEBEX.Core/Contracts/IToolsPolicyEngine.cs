@@ -1,7 +1,7 @@
 namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
-/// Whitelist-based decision gate over the 1.08–1.14 tools catalog (R-3: IA proposes, human
+/// Whitelist-based decision gate over the tools catalog (the IA proposes, the human
 /// decides). Operations not in the catalog are rejected outright; catalog operations are then
 /// filtered by risk level, per-operation parameter validation, and admin-rights requirements.
 /// Every validation — allowed or rejected — must be logged via <see cref="LogActionAsync"/> for
@@ -25,6 +25,6 @@ public interface IToolsPolicyEngine
         bool success,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Read-only view of the catalog the policy engine enforces — useful for tests and Sprint 2's AI prompt context.</summary>
+    /// <summary>Read-only view of the catalog the policy engine enforces — useful for tests and the AI prompt context.</summary>
     IReadOnlyDictionary<string, ToolPolicy> GetCatalog();
 }

@@ -1,9 +1,8 @@
 namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
-/// MVP-exception risk classification for the tools policy engine. Distinct from the stricter
-/// <c>RiskLevel</c> planned by later sprint bandadas — reconciliation deferred (see Sprint 1
-/// Acuerdo 005.a). The enum's underlying integer values are stable (Info=0 .. Destructive=4), so
+/// Risk classification for the tools policy engine. Distinct from the stricter
+/// <c>RiskLevel</c>; the two are not reconciled. The enum's underlying integer values are stable (Info=0 .. Destructive=4), so
 /// audit logs, tests, and the future GUI slider can depend on them.
 /// </summary>
 public enum ToolRiskLevel

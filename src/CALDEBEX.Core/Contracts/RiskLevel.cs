@@ -1,9 +1,9 @@
 namespace CALDEBEX.Core.Contracts;
 
 /// <summary>
-/// Sprint 0 risk scale, ascending by severity. Used by later sprint bandadas as the stricter
-/// risk gate than <c>ToolRiskLevel</c> (MVP policy) — do not alter these values; every downstream
-/// bandada's policy decisions depend on this ordering being preserved exactly.
+/// Risk scale, ascending by severity; a stricter risk gate than <c>ToolRiskLevel</c> — do not
+/// alter these values; policy decisions that compare levels depend on this ordering being
+/// preserved exactly.
 /// </summary>
 public enum RiskLevel
 {

@@ -470,8 +470,7 @@ public sealed class OpenAIChatService : IAIChatService
         }
 
         // Only the first content part is used as the reply text. Any further parts are ignored.
-        var firstContentPart = completion.Content[0];
-        return firstContentPart.Text ?? string.Empty;
+        return completion.Content[0].Text ?? string.Empty;
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ public sealed class ThreatScannerService : IThreatScanner
     {
         _defender = defender;
 
-        var baseDir = Path.Combine(CALDEBEXStoragePaths.InstallDirectory);
+        var baseDir = CALDEBEXStoragePaths.InstallDirectory;
         _quarantinePath = Path.Combine(baseDir, "Quarantine");
         _signaturesPath = Path.Combine(baseDir, "signatures.json");
         _signatures = LoadSignatures(_signaturesPath);
@@ -105,10 +105,10 @@ public sealed class ThreatScannerService : IThreatScanner
                 // A new GUID per item keeps quarantine names unique even when the same original
                 // file name is quarantined again.
                 var id = Guid.NewGuid().ToString("N");
-                var reserved = Path.Combine(_quarantinePath, id + ".qnt");
+                var payloadPath = Path.Combine(_quarantinePath, id + ".qnt");
                 // The file is moved before hashing, so it leaves its original location first; if
                 // the move throws, the outer catch returns false and no metadata file is written.
-                File.Move(path, reserved);
+                File.Move(path, payloadPath);
 
                 string? sha = null;
                 string? protectedPath = null;
@@ -116,7 +116,7 @@ public sealed class ThreatScannerService : IThreatScanner
                 // Hash for later restore verification (read-only; no execution).
                 try
                 {
-                    sha = ComputeSha256(reserved);
+                    sha = ComputeSha256(payloadPath);
                 }
                 catch
                 {

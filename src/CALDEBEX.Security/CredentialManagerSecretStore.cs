@@ -24,7 +24,7 @@ public sealed class CredentialManagerSecretStore : ISecretStore
             TargetName = target,
             UserName = "CALDEBEX",
             CredentialBlob = Marshal.StringToCoTaskMemUni(value),
-            CredentialBlobSize = (uint)(value.Length * 2),
+            CredentialBlobSize = (uint)(value.Length * sizeof(char)),
             // Local-machine persistence, so the entry outlives the logon session.
             Persist = 2
         };
@@ -69,7 +69,7 @@ public sealed class CredentialManagerSecretStore : ISecretStore
             }
 
             // The byte count is halved back to a char count, matching how the blob was written.
-            string value = Marshal.PtrToStringUni(credential.CredentialBlob, (int)credential.CredentialBlobSize / 2);
+            string value = Marshal.PtrToStringUni(credential.CredentialBlob, (int)credential.CredentialBlobSize / sizeof(char));
             return Task.FromResult<string?>(value);
         }
         finally

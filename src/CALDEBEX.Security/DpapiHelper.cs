@@ -28,7 +28,6 @@ public static class DpapiHelper
     public static string UnprotectString(string protectedText)
     {
         // Throws if the text is not valid Base64 or cannot be decrypted for this user.
-        byte[] bytes = Unprotect(Convert.FromBase64String(protectedText));
-        return Encoding.UTF8.GetString(bytes);
+        return Encoding.UTF8.GetString(Unprotect(Convert.FromBase64String(protectedText)));
     }
 }

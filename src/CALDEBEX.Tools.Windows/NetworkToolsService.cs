@@ -38,8 +38,8 @@ public sealed class NetworkToolsService : INetworkToolsService
         var suspicious = new List<string>();
         foreach (var raw in await File.ReadAllLinesAsync(path, cancellationToken))
         {
-            var hash = raw.IndexOf('#');
-            var fields = (hash >= 0 ? raw[..hash] : raw).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            var commentStart = raw.IndexOf('#');
+            var fields = (commentStart >= 0 ? raw[..commentStart] : raw).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             if (fields.Length == 0)
                 continue;
 

@@ -71,7 +71,7 @@ public sealed class ProcessMonitorService : IProcessMonitor
 
         var clock = Stopwatch.StartNew();
         await Task.Delay(window, cancellationToken);
-        var elapsedMs = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
+        var cpuCapacityMs = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
 
         var result = new List<ProcessInfo>();
         foreach (var process in Process.GetProcesses())
@@ -85,7 +85,7 @@ public sealed class ProcessMonitorService : IProcessMonitor
                     {
                         if (before.TryGetValue(process.Id, out var start))
                         {
-                            cpu = Math.Max(0, Math.Round((process.TotalProcessorTime - start).TotalMilliseconds / elapsedMs * 100, 1));
+                            cpu = Math.Max(0, Math.Round((process.TotalProcessorTime - start).TotalMilliseconds / cpuCapacityMs * 100, 1));
                         }
                     }
                     catch (Exception ex) when (ex is Win32Exception or NotSupportedException)

@@ -26,9 +26,9 @@ public partial class CleanupLocationsDialog : Window
             EmptyText.Visibility = Visibility.Visible;
         }
 
-        var files = LocalizationService.T("dlg.locations.files");
+        var filesLabel = LocalizationService.T("dlg.locations.files");
         LocationsList.ItemsSource = details
-            .Select(d => new { d.Path, Summary = $"{d.FileCount:N0} {files} · {Views.CleanPage.FormatBytes(d.SizeBytes)}" })
+            .Select(d => new { d.Path, Summary = $"{d.FileCount:N0} {filesLabel} · {Views.CleanPage.FormatBytes(d.SizeBytes)}" })
             .ToList();
     }
 

@@ -15,7 +15,7 @@ public partial class OperationProgressDialog : Window
     private const int MaxActivityLines = 5;
 
     private readonly CancellationTokenSource _cts = new();
-    private readonly Stopwatch _shown = new();
+    private readonly Stopwatch _sinceShown = new();
     private readonly List<string> _activity = [];
     private bool _closed;
 
@@ -32,7 +32,7 @@ public partial class OperationProgressDialog : Window
         ActivityLabel.Text = LocalizationService.T("dlg.progress.activity");
         CancelButton.Content = LocalizationService.T("dlg.progress.cancel");
 
-        Loaded += (_, _) => _shown.Restart();
+        Loaded += (_, _) => _sinceShown.Restart();
         Closed += (_, _) => _closed = true;
     }
 
@@ -69,7 +69,7 @@ public partial class OperationProgressDialog : Window
     /// </summary>
     public async Task EnsureMinimumDurationAsync()
     {
-        var remaining = MinimumDuration - _shown.Elapsed;
+        var remaining = MinimumDuration - _sinceShown.Elapsed;
         if (remaining > TimeSpan.Zero)
         {
             await Task.Delay(remaining);

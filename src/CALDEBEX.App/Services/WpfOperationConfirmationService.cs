@@ -31,8 +31,8 @@ public sealed class WpfOperationConfirmationService : IOperationConfirmationServ
     {
         var panel = new StackPanel { Margin = new Thickness(24) };
 
-        var riskBrush = risk >= ToolRiskLevel.High ? "ErrorBrush" : "WarningBrush";
-        panel.Children.Add(Text($"{LocalizationService.T("dlg.confirm.risk")}: {risk.ToString().ToUpperInvariant()}", riskBrush, 11, FontWeights.Bold));
+        var riskBrushKey = risk >= ToolRiskLevel.High ? "ErrorBrush" : "WarningBrush";
+        panel.Children.Add(Text($"{LocalizationService.T("dlg.confirm.risk")}: {risk.ToString().ToUpperInvariant()}", riskBrushKey, 11, FontWeights.Bold));
         panel.Children.Add(Text(LocalizationService.Tf("dlg.confirm.runOp", operation), "PrimaryTextBrush", 17, FontWeights.SemiBold, 0, 4));
         panel.Children.Add(Text(LocalizationService.T($"dlg.confirm.desc{risk}"), "SecondaryTextBrush", 12, FontWeights.Normal, 0, 8));
         panel.Children.Add(Text(LocalizationService.Tf("dlg.confirm.operation", operation), "PrimaryTextBrush", 12, FontWeights.Normal, 0, 12));

@@ -238,14 +238,14 @@ public partial class AntivirusPage : Page
         }
         catch (Exception ex)
         {
-            var errorTitle = LocalizationService.CurrentLanguage switch
+            var errorMessage = LocalizationService.CurrentLanguage switch
             {
                 "en" => "Error during scan: " + ex.Message,
                 "zh" => "Saomiao chuxian cuowu: " + ex.Message,
                 _    => "Error durante el escaneo: " + ex.Message,
             };
             MessageBox.Show(
-                errorTitle,
+                errorMessage,
                 LocalizationService.T("msg.error"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);

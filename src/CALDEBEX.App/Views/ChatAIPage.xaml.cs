@@ -404,7 +404,7 @@ namespace CALDEBEX.App.Views
                 "zh" => "Queding yao qingkong zhengge duihua lishi ma? AI jiang wangji yiqian de neirong.",
                 _ => "¿Seguro que quieres borrar todo el historial de la conversación? La IA olvidará lo hablado hasta ahora."
             };
-            string capitalized = CALDEBEX.App.Services.LocalizationService.CurrentLanguage switch
+            string confirmTitle = CALDEBEX.App.Services.LocalizationService.CurrentLanguage switch
             {
                 "en" => "Clear conversation",
                 "zh" => "Qingkong duihua",
@@ -412,7 +412,7 @@ namespace CALDEBEX.App.Views
             };
             var result = MessageBox.Show(
                 confirmMsg,
-                capitalized,
+                confirmTitle,
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -472,10 +472,10 @@ namespace CALDEBEX.App.Views
                     }
             };
 
-            var welcomeText =
+            var welcomeContent =
                 new StackPanel();
 
-            welcomeText.Children.Add(
+            welcomeContent.Children.Add(
                 new TextBlock
                 {
                     Text = CALDEBEX.App.Services.LocalizationService.T("chat.cleared"),
@@ -487,7 +487,7 @@ namespace CALDEBEX.App.Views
                 });
 
             welcomeBorder.Child =
-                welcomeText;
+                welcomeContent;
 
             MessagesPanel.Children.Add(
                 welcomeBorder);
@@ -794,11 +794,9 @@ namespace CALDEBEX.App.Views
                         }
                 };
 
-            var textBox = CreateSelectableText(
+            border.Child = CreateSelectableText(
                 message,
                 System.Windows.Media.Brushes.White);
-
-            border.Child = textBox;
 
             // Starts hidden and shifted right by 20 so the 200 ms fade and slide can bring it into
             // place; assistant messages use -20 to come from the left.
@@ -852,9 +850,7 @@ namespace CALDEBEX.App.Views
                     BorderBrush = isError
                         ? (System.Windows.Media.Brush)FindResource("ErrorBrush")
                         : (System.Windows.Media.Brush)FindResource("BorderBrush"),
-                    BorderThickness = isError
-                        ? new Thickness(1)
-                        : new Thickness(1),
+                    BorderThickness = new Thickness(1),
                     Effect =
                         new System.Windows.Media
                             .Effects
@@ -871,9 +867,7 @@ namespace CALDEBEX.App.Views
                 ? (System.Windows.Media.Brush)FindResource("ErrorBrush")
                 : (System.Windows.Media.Brush)FindResource("PrimaryTextBrush");
 
-            var textBox = CreateSelectableText(message, foreground);
-
-            border.Child = textBox;
+            border.Child = CreateSelectableText(message, foreground);
 
             border.Opacity = 0;
             border.RenderTransform =

@@ -331,8 +331,8 @@ namespace CALDEBEX.App.Views
                     {
                         // These running totals become the operation's value. Item1 is bytes
                         // recovered and Item2 is items removed.
-                        long recoveredBytesCore = 0;
-                        int removedItemsCore = 0;
+                        long recoveredBytes = 0;
+                        int removedItems = 0;
 
                         // 1. Temp files and recycle bin (SystemOptimizer), each only when checked
                         if (cleanTempFiles || cleanRecycleBin)
@@ -358,8 +358,8 @@ namespace CALDEBEX.App.Views
                                         },
                                         35));
 
-                                recoveredBytesCore += tempResult.BytesFreed;
-                                removedItemsCore += tempResult.ItemsDeleted;
+                                recoveredBytes += tempResult.BytesFreed;
+                                removedItems += tempResult.ItemsDeleted;
                             }
 
                             if (cleanRecycleBin)
@@ -375,8 +375,8 @@ namespace CALDEBEX.App.Views
                                         },
                                         70));
 
-                                recoveredBytesCore += recycleResult.BytesFreed;
-                                removedItemsCore += recycleResult.ItemsDeleted;
+                                recoveredBytes += recycleResult.BytesFreed;
+                                removedItems += recycleResult.ItemsDeleted;
                             }
                         }
 
@@ -403,8 +403,8 @@ namespace CALDEBEX.App.Views
                                         },
                                         90));
 
-                                recoveredBytesCore += cacheResult.BytesFreed;
-                                removedItemsCore += cacheResult.ItemsDeleted;
+                                recoveredBytes += cacheResult.BytesFreed;
+                                removedItems += cacheResult.ItemsDeleted;
                             }
 
                             if (cleanAiCache && aiCleaner != null)
@@ -420,12 +420,12 @@ namespace CALDEBEX.App.Views
                                         },
                                         96));
 
-                                recoveredBytesCore += aiResult.BytesFreed;
-                                removedItemsCore += aiResult.ItemsDeleted;
+                                recoveredBytes += aiResult.BytesFreed;
+                                removedItems += aiResult.ItemsDeleted;
                             }
                         }
 
-                        return (recoveredBytesCore, removedItemsCore);
+                        return (recoveredBytes, removedItems);
                     });
 
                 // A cancelled operation shows its own message and skips the refresh, so the

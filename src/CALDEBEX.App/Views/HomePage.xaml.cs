@@ -683,7 +683,7 @@ public partial class HomePage : Page
 
         // The card's position among its grid's children sets the entrance delay: index 0 starts at
         // once, index 3 after 300 ms.
-        var rowIndexInParent = parentGrid.Children.IndexOf(card);
+        var childIndex = parentGrid.Children.IndexOf(card);
         
         // Stagger the animation based on the parent grid index
         card.Opacity = 0;
@@ -691,7 +691,7 @@ public partial class HomePage : Page
         // scale grow from the centre.
         card.RenderTransform = new ScaleTransform(0.9, 0.9);
         
-        var delay = TimeSpan.FromMilliseconds(rowIndexInParent * 100);
+        var delay = TimeSpan.FromMilliseconds(childIndex * 100);
         
         var timer = new DispatcherTimer { Interval = delay };
         timer.Tick += (s, args) =>

@@ -197,16 +197,16 @@ public sealed class SystemActionsExecutor
     public async Task<CommandResult> SetProcessPriorityAsync(IReadOnlyDictionary<string, object?>? p, CancellationToken ct)
     {
         var pid = FormatHelpers.GetInt(p ?? NoParams, "pid", -1);
-        var text = FormatHelpers.GetString(p ?? NoParams, "priority");
+        var priorityText = FormatHelpers.GetString(p ?? NoParams, "priority");
         if (pid <= 0)
         {
             return new CommandResult(false, "Parámetro 'pid' requerido.");
         }
         // Enum.TryParse also accepts numbers, so only the names themselves pass.
-        if (text is null || !Enum.TryParse<ProcessPriority>(text, true, out var priority)
-            || !priority.ToString().Equals(text, StringComparison.OrdinalIgnoreCase))
+        if (priorityText is null || !Enum.TryParse<ProcessPriority>(priorityText, true, out var priority)
+            || !priority.ToString().Equals(priorityText, StringComparison.OrdinalIgnoreCase))
         {
-            return new CommandResult(false, $"Prioridad '{text}' no válida (Idle, BelowNormal, Normal, AboveNormal, High, Realtime).");
+            return new CommandResult(false, $"Prioridad '{priorityText}' no válida (Idle, BelowNormal, Normal, AboveNormal, High, Realtime).");
         }
 
         var ok = await _processes.SetProcessPriorityAsync(pid, priority, ct);
